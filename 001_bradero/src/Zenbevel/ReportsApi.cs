@@ -203,6 +203,48 @@ namespace bradero.Zenbevel
         }
 
         /// <summary>
+        /// The archive has one row per backup and its fields are the same on each, so the first
+        /// row is taken; null when the machine has no row of that archive.
+        /// </summary>
+        public Archive FetchArchiveForMachine(Guid managedEntityId, Guid archiveId)
+        {
+            var archive = Context.GetTable<ArchivesAndBackups>()
+                                 .Where(a => a.ManagedEntityID == managedEntityId && a.ArchiveID == archiveId)
+                                 .Select(a => new Archive
+                                 {
+                                     ArchiveID = a.ArchiveID,
+                                     Name = a.Name,
+                                     ArchiveType = a.ArchiveType,
+                                     MachineName = a.MachineName,
+                                     ArchiveOccupiedSpace = a.ArchiveOccupiedSpace,
+                                     ArchiveBackedUpDataSize = a.ArchiveBackedupDataSize,
+                                     ArchiveUniqueDataSize = a.ArchiveUniqueDataSize,
+                                     ArchiveOriginalDataSize = a.ArchiveOriginalDataSize,
+                                     NumberOfFullBackups = a.NumberOfFullBackups,
+                                     NumberOfIncrementalBackups = a.NumberOfIncrementalBackups,
+                                     NumberOfDifferentialBackups = a.NumberOfDifferentialBackups,
+                                     ArchiveComments = a.ArchiveComments,
+                                     IsEncrypted = a.IsEncrypted,
+                                     EncryptionAlgorithm = a.EncryptionAlgorithm,
+                                     ManagedEntityID = a.ManagedEntityID,
+                                     ArchiveCreationTime = a.ArchiveCreationTime,
+                                     VaultID = a.VaultID,
+                                 })
+                                 .FirstOrDefault();
+
+            if (archive == null)
+            {
+                return null;
+            }
+
+            archive.VaultName = Context.GetTable<Vaults>()
+                                       .Where(v => v.ID == archive.VaultID)
+                                       .Select(v => v.Name)
+                                       .FirstOrDefault();
+            return archive;
+        }
+
+        /// <summary>
         /// Only the task, machine, severity, category, time and message fields are filled; plan and
         /// task IDs keep their defaults.
         /// </summary>
