@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using BUDataTable = Backup.Util.BackupDataTable;
 using Backup.Util;
 
 namespace Backup.Interop

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using BUDataTable = Backup.Util.BackupDataTable;
 using Backup.Util;
 
 namespace Backup.Interop

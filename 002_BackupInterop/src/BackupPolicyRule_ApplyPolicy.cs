@@ -1,6 +1,4 @@
 using System;
-using BUDataTable = Backup.Util.BackupDataTable;
-using BUDataColumn = Backup.Util.BackupDataColumn;
 using Backup.Util;
 
 namespace Backup.Interop

@@ -5,6 +5,7 @@ using Backup.SybeVan;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using bradero.Serialization;
 
 namespace Backup.Services.MachineList
 {

@@ -1,8 +1,58 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 
 namespace Backup.SybeVan
 {
+    /// <summary>
+    /// One volume image file, classified by name; its header fields are read by
+    /// QueryAdditionalInformation.
+    /// </summary>
+    public class VolumeImageFile
+    {
+        public VolumeImageFile(string pathName, KnownFileFactory.Kind kind)
+        {
+            PathName = pathName;
+            Name = Path.GetFileName(pathName);
+            Kind = kind;
+            SpanMembers = new SortedList<VolumeImageFile, VolumeImageFile>(VolumeImageFileComparer.SpanOrderComparer);
+        }
+
+        public string PathName { get; private set; }
+        public string Name { get; private set; }
+        public KnownFileFactory.Kind Kind { get; private set; }
+        public bool InCache { get; set; }
+        public bool Valid { get; private set; }
+        public string MachineName { get; private set; }
+        public Guid FileSetGuid { get; private set; }
+        public Guid SpanSetGuid { get; private set; }
+        public UInt32 FileNumber { get; private set; }
+        public UInt32 IsLastInSpanSet { get; private set; }
+        public DateTime FileDateTime { get; private set; }
+
+        /// <summary>
+        /// The span pieces that continue this file, in file number order.
+        /// </summary>
+        public SortedList<VolumeImageFile, VolumeImageFile> SpanMembers { get; private set; }
+
+        public bool IsSpanKind
+        {
+            get { return Kind == KnownFileFactory.Kind.SPSpanFull || Kind == KnownFileFactory.Kind.SPSpanIncremental; }
+        }
+
+        public void QueryAdditionalInformation()
+        {
+            ImageReader header = new ImageReader(PathName);
+            Valid = header.Valid;
+            MachineName = header.MachineName;
+            FileSetGuid = header.FileSetGuid;
+            SpanSetGuid = header.SpanSetGuid;
+            FileNumber = header.FileNumber;
+            IsLastInSpanSet = header.IsLastInSpanSet;
+            FileDateTime = header.CreationTimeUTC;
+        }
+    }
+
     /// <summary>
     /// The static properties return a new comparer instance on each call.
     /// </summary>

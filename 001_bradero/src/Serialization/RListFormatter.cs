@@ -69,7 +69,7 @@ namespace bradero.Serialization
                 return ToRList(dateTimeOffset.ToString("yyyy-MM-ddTHH:mm:ss.fffffffzzz"));
             }
 
-            if (obj.GetType().IsArray)
+            if (obj is IList)
             {
                 return ArrayToRList(obj);
             }
