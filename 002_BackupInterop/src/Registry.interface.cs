@@ -259,7 +259,8 @@ namespace Backup.Interop
         /// </summary>
         private static IRegistryKey SearchClientSettingsKey(IRegistryKey keyBase, string applicationPath)
         {
-            char[] pathTrimChars = new[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar };
+            // Registry key names are cut at '\' as well as '/', whatever the platform's path separators.
+            char[] pathTrimChars = new[] { '\\', '/' };
             // Trailing separators are trimmed here and on InstalledPath, so the prefix comparison
             // lines up.
             applicationPath = applicationPath.TrimEnd(pathTrimChars);
