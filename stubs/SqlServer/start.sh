@@ -14,6 +14,7 @@ listening() { (exec 3<>"/dev/tcp/127.0.0.1/$1") 2>/dev/null; }
 
 mkdir -p "$dir"
 if [ "$(id -u)" = 0 ]; then chown postgres "$dir"; fi
+cd "$dir"
 [ -f "$dir/data/PG_VERSION" ] || as_pg "$bin/initdb" -D "$dir/data" -A trust -U postgres >/dev/null
 as_pg "$bin/pg_ctl" -D "$dir/data" status >/dev/null ||
   as_pg "$bin/pg_ctl" -D "$dir/data" -l "$dir/pg.log" -w -o "-k $dir -p $pgport -c listen_addresses=''" start >/dev/null
