@@ -135,6 +135,7 @@ namespace Tests
                 { "C_VOL-b001-i002-cr.spi", KnownFileFactory.Kind.IMRollingConsolidated },
                 { "C_VOL-b001.sp2", KnownFileFactory.Kind.SPSpanFull },
                 { "C_VOL-b001-i002.sp3", KnownFileFactory.Kind.SPSpanFull },
+                { "C_VOL-b001-i002.spi.sp2", KnownFileFactory.Kind.SPSpanIncremental },
                 { "C_VOL-b001.spk", KnownFileFactory.Kind.SPPassword },
                 { "C_VOL-b001-x002.spi", KnownFileFactory.Kind.Unspecified },
                 { "C_VOL.spf", KnownFileFactory.Kind.Unspecified },
@@ -179,21 +180,23 @@ namespace Tests
             var folder = TempFolder();
             var sub = Path.Combine(folder, "sub");
             Directory.CreateDirectory(sub);
-            Guid setA = Guid.NewGuid(), spanA = Guid.NewGuid(), setB = Guid.NewGuid();
+            Guid setA = Guid.NewGuid(), spanA = Guid.NewGuid(), setB = Guid.NewGuid(), spanI = Guid.NewGuid();
             var t = new DateTime(2022, 1, 1, 0, 0, 0, DateTimeKind.Utc);
             Bytes.Image(Path.Combine(sub, "C_VOL-b001.spf"), "host", setA, t, spanA, 1, 0);
             Bytes.Image(Path.Combine(sub, "C_VOL-b001.sp3"), "host", setA, t, spanA, 3, 0);
             Bytes.Image(Path.Combine(sub, "C_VOL-b001.sp2"), "host", setA, t, spanA, 2, 1);
-            Bytes.Image(Path.Combine(sub, "C_VOL-b001-i001.spi"), "host", setA, t.AddHours(1));
+            Bytes.Image(Path.Combine(sub, "C_VOL-b001-i001.spi"), "host", setA, t.AddHours(1), spanI, 1, 0);
+            Bytes.Image(Path.Combine(sub, "C_VOL-b001-i001.spi.sp2"), "host", setA, t.AddHours(1), spanI, 2, 1);
+            Bytes.Image(Path.Combine(folder, "F_VOL-b001.spf"), "host", Guid.NewGuid(), t);
             Bytes.Image(Path.Combine(sub, "D_VOL-b001.spf"), "HOST", setB, t);
             File.WriteAllText(Path.Combine(sub, "E_VOL-b001.spf"), "broken");
             File.WriteAllText(Path.Combine(sub, "C_VOL-b001.md5"), "hash");
             var cacheFile = Path.Combine(folder, "cache.sqdb3");
-            Cache(cacheFile, "/sub", "C_VOL-b001-i001.spi");
+            Cache(cacheFile, "\\sub", "C_VOL-b001-i001.spi", "/", "F_VOL-b001.spf");
 
             var sources = new BackupSourceList();
             sources.LoadFromByteStream(new ByteStream(Bytes.Sources(Bytes.FilesSource(1, "Some", folder,
-                "c_vol-b001.spf", "c_vol-b001.sp2", "c_vol-b001.sp3", "c_vol-b001-i001.spi", "d_vol-b001.spf", "e_vol-b001.spf", "c_vol-b001.md5"))));
+                "c_vol-b001.spf", "c_vol-b001.sp2", "c_vol-b001.sp3", "c_vol-b001-i001.spi", "c_vol-b001-i001.spi.sp2", "f_vol-b001.spf", "d_vol-b001.spf", "e_vol-b001.spf", "c_vol-b001.md5"))));
             var destination = new ObjectDestination(BackupJobType.obm_local, cacheFile);
             var orphans = new VolumeImageFileList();
             var sets = new VolumeImageSetDictionary();
@@ -203,11 +206,15 @@ namespace Tests
             var a = sets[setA];
             Assert.Equal(new[] { "C_VOL-b001.spf", "C_VOL-b001-i001.spi" }, a.Members.Select(f => f.Name).ToArray());
             Assert.Equal(new[] { "C_VOL-b001.sp2", "C_VOL-b001.sp3" }, a.Members[0].SpanMembers.Keys.Select(f => f.Name).ToArray());
+            Assert.Equal(new[] { "C_VOL-b001-i001.spi.sp2" }, a.Members[1].SpanMembers.Keys.Select(f => f.Name).ToArray());
             Assert.True(a.InCache);
             Assert.Equal(new[] { false, true }, a.Members.Select(f => f.InCache).ToArray());
             Assert.False(sets[setB].InCache);
             Assert.Equal("C_VOL", a.BaseFileName);
             Assert.Equal(a.MachineID, sets[setB].MachineID);
+            var rootSets = new VolumeImageSetDictionary();
+            Assert.Equal(1, rootSets.ProcessFolder(new ObjectSource(sources[0]), folder, destination, orphans));
+            Assert.True(rootSets.Values.Single().Members.Single().InCache);
             Assert.Equal(0, new VolumeImageSetDictionary().ProcessFolder(new ObjectSource(sources[0]), Path.Combine(folder, "$Recycle.Bin"), destination, orphans));
         }
 
@@ -215,11 +222,13 @@ namespace Tests
         public void FileCacheFindsEntriesByFolderAndName()
         {
             var cacheFile = Path.Combine(TempFolder(), "user.dir-cache.sqdb3");
-            Cache(cacheFile, "/a", "x.spf", "/a/b", "y.spf");
+            Cache(cacheFile, "/a", "x.spf", "/a/b", "y.spf", "\\", "r.spf", "\\c\\d", "z.spf");
             var cache = new FileCache(cacheFile);
             Assert.True(cache.Contains("/a", "x.spf"));
             Assert.True(cache.Contains("/a/b", "y.spf"));
             Assert.False(cache.Contains("/a", "y.spf"));
+            Assert.True(cache.Contains("/", "r.spf"));
+            Assert.True(cache.Contains("/c/d", "z.spf"));
             Assert.False(cache.Contains("/a", "X.SPF"));
             Assert.False(new FileCache(cacheFile + ".missing").Contains("/a", "x.spf"));
         }

@@ -44,8 +44,7 @@ namespace Backup.Interop
         /// </summary>
         public static string MakeKey(string dir, string filename)
         {
-            return Path.Combine(dir, filename).Replace(
-                    Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+            return Path.Combine(dir.Replace('\\', '/'), filename).Replace('\\', '/');
             
         }
 

@@ -75,7 +75,8 @@ namespace Backup.SybeVan
         /// </summary>
         public static void FactorImageName(string pathName, out string prefix, out string backup, out string[] suffixTokens, out string extension)
         {
-            prefix = Path.GetFileNameWithoutExtension(pathName);
+            // A span piece of an incremental ("x-b001-i002.spi.sp2") loses its ".spi" too.
+            prefix = Regex.Replace(Path.GetFileNameWithoutExtension(pathName), @"\.spi$", "", RegexOptions.IgnoreCase);
             backup = "";
             suffixTokens = null;
             extension = System.IO.Path.GetExtension(pathName);
