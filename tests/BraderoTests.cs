@@ -111,7 +111,12 @@ namespace Tests
                 Archives = new[] { new Archive { Name = "x y", IsEncrypted = true }, new Archive { IsEncrypted = false } },
             };
             var stream = new MemoryStream();
-            new RListFormatter().Serialize(stream, machine);
+            // A local time in a zone away from UTC keeps its ticks and is written with +00:00.
+            var zone = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");
+            TimeZoneInfo.ClearCachedData();
+            try { new RListFormatter().Serialize(stream, machine); }
+            finally { Environment.SetEnvironmentVariable("TZ", zone); TimeZoneInfo.ClearCachedData(); }
             var line = System.Text.Encoding.UTF8.GetString(stream.ToArray());
 
             Assert.EndsWith(")" + Environment.NewLine, line);

@@ -65,7 +65,7 @@ namespace bradero.Serialization
             {
                 // The ticks are taken as-is with a zero offset, whatever the DateTime's Kind, so
                 // the text always ends in +00:00.
-                var dateTimeOffset = new DateTimeOffset((DateTime)obj, new TimeSpan());
+                var dateTimeOffset = new DateTimeOffset(((DateTime)obj).Ticks, new TimeSpan());
                 return ToRList(dateTimeOffset.ToString("yyyy-MM-ddTHH:mm:ss.fffffffzzz"));
             }
 

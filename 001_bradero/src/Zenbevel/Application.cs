@@ -22,8 +22,10 @@ namespace bradero.Zenbevel
             }
 
             // FileMode.Create overwrites any existing file.
-            var rlist = new FileStream(outputFile, FileMode.Create);
-            ReportWriter.Write(rlist, report);
+            using (var rlist = new FileStream(outputFile, FileMode.Create))
+            {
+                ReportWriter.Write(rlist, report);
+            }
 
             return 0;
         }

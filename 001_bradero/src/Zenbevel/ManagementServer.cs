@@ -5,6 +5,7 @@ namespace bradero.Zenbevel
     /// <summary>
     /// A Management Server report.
     /// </summary>
+    [Serializable()]
     public class ManagementServer
     {
         public string Name { get; set; }

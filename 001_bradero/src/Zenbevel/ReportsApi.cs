@@ -167,8 +167,8 @@ namespace bradero.Zenbevel
 
             // The inner join on ArchivesAndBackups keeps only machines that have at least one
             // archive or backup row. The join yields one row per such record, and DistinctBy then
-            // keeps the first row for each Name. This step runs in memory after every joined row
-            // has been read, so two machines with the same name collapse into one.
+            // keeps the first row for each ManagedEntityID. This step runs in memory after every
+            // joined row has been read.
             var result = (from m in Context.GetTable<Db.Reports.Machines>()
                          join ab in archivesAndBackups on m.ManagedEntityID equals ab.ManagedEntityID
                          select new Machine
@@ -186,7 +186,7 @@ namespace bradero.Zenbevel
                                 HostType = m.HostType,
                                 NextBackupStartTrigger = m.NextBackupStartTrigger,
                                 NextBackupStartTime = m.NextBackupStartTime
-                            }).DistinctBy(m => m.Name);
+                            }).DistinctBy(m => m.ManagedEntityID);
 
             return result.ToList();
         }
