@@ -344,7 +344,7 @@ namespace Backup.SybeVan
             // A separate cursor lets the scan stop early at a null while the caller's offset still
             // moves by the full fixed width.
             int localOffset = offset;
-            while (CheckRemaining(2, bytes, localOffset))
+            while (localOffset < offset + 2 * numToRead && CheckRemaining(2, bytes, localOffset))
             {
                 char wchar = BitConverter.ToChar(bytes, localOffset);
                 localOffset += 2;

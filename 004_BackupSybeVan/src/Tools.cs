@@ -65,13 +65,15 @@ public class Tools {
         var path = "";
         try {
             _logger.Debug( String.Format("Testing service key \"{0}\"", serviceKey));
-            var keySPX = RegistryKeyEx.OpenBaseKey(RegistryHive.LocalMachine, Backup.Util.RegistryView.Default).OpenSubKey(serviceKey);
-            if (keySPX != null) {
-                _logger.Debug( String.Format("Key found. Query service image path."));
-                // ImagePath may be quoted or padded; the quotes and spaces are trimmed before
-                // taking the directory, so a value like "C:\Dir\svc.exe" gives C:\Dir. A key
-                // without ImagePath throws here and is logged below, leaving the path empty.
-                path = System.IO.Path.GetDirectoryName(keySPX.GetValue("ImagePath").ToString().Trim(new char[]{'"', ' '}));
+            using (var baseKey = RegistryKeyEx.OpenBaseKey(RegistryHive.LocalMachine, Backup.Util.RegistryView.Default))
+            using (var keySPX = baseKey.OpenSubKey(serviceKey)) {
+                if (keySPX != null) {
+                    _logger.Debug( String.Format("Key found. Query service image path."));
+                    // ImagePath may be quoted or padded; the quotes and spaces are trimmed before
+                    // taking the directory, so a value like "C:\Dir\svc.exe" gives C:\Dir. A key
+                    // without ImagePath throws here and is logged below, leaving the path empty.
+                    path = System.IO.Path.GetDirectoryName(keySPX.GetValue("ImagePath").ToString().Trim(new char[]{'"', ' '}));
+                }
             }
         }
         catch (Exception x) {
