@@ -70,7 +70,7 @@ namespace Tests
                 Bytes.Sources(Bytes.FolderSource(1, "Images", images, 1), Bytes.FilesSource(2, "Files", files, "E_VOL-b001.spf")));
             File.WriteAllBytes(Path.Combine(settings, "FoldersEx", "Policies.REG_BINARY"), Bytes.Policies(Bytes.Policy(1, "All", "*.*", "")));
             Directory.CreateDirectory(Path.Combine(settings, "Account"));
-            File.WriteAllText(Path.Combine(settings, "Account", "Username.REG_SZ"), "registry-user");
+            File.WriteAllText(Path.Combine(settings, "Account", "Username.REG_SZ"), "registry-user-\u0100");
 
             var line = Run("-b=obm_local", "-acc=123", "-u=monitor", "-c=\"" + Path.Combine(root, "cache") + "\"");
 
@@ -87,9 +87,10 @@ namespace Tests
             Assert.DoesNotContain("R_VOL", line);
             Assert.DoesNotContain("notes", line);
 
-            // Without the account switch the registry's Username is reported, taken from the
-            // product whose InstalledPath holds the running program, else from the first candidate.
-            Assert.StartsWith("(Source=(MonitorAccount=registry-user,", Run("-b=obm_cloud"));
+            // Without the account switch the registry's Username is reported whole (U+0100's low byte
+            // is zero), taken from the product whose InstalledPath holds the running program, else
+            // from the first candidate.
+            Assert.StartsWith("(Source=(MonitorAccount=registry-user-%C4%80,", Run("-b=obm_cloud"));
             var other = Key(@"SOFTWARE/ZZZ Maker/Other");
             File.WriteAllText(Path.Combine(other, "InstalledPath.REG_SZ"), Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName));
             Directory.CreateDirectory(Path.Combine(other, "Settings", "Account"));

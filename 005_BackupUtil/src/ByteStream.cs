@@ -62,8 +62,8 @@ namespace Backup.Util
         }
 
 		/// <summary>
-		/// A length prefix over 64000 is cut to 64000, so only that many bytes are consumed and the
-		/// remaining bytes are left for the next read to misparse.
+		/// A length prefix over 64000 is cut to 64000 for the value; all the stored bytes are
+		/// consumed.
 		/// </summary>
 		public bool ReadString(out string value)
 		{
@@ -73,23 +73,23 @@ namespace Backup.Util
 			if (!ReadInt32(out length))
 				return false;
 
+			int storedLength = length;
 			if (length > 64000)
 				length = 64000;
 
             List<byte> bytes;
-            if (!Read(out bytes, length))
+            if (!Read(out bytes, storedLength))
                 return false;
 
 			// Decodes with the machine's ANSI code page, so the same bytes can give different text
 			// on machines with other settings.
-			value = Encoding.Default.GetString(bytes.ToArray());
+			value = Encoding.Default.GetString(bytes.ToArray(), 0, length);
 
 			return true;
 		}
 
 		/// <summary>
-		/// When an element fails, the list comes back null but the method still returns true, so
-		/// callers must check for null as well as the result.
+		/// When an element fails, the list comes back null and the result is false.
 		/// </summary>
 		public bool ReadStringArray(out List<string> list)
 		{
@@ -114,7 +114,7 @@ namespace Backup.Util
 			if (!ret)
 				list = null;
 
-			return true;
+			return ret;
 		}
 
 		/// <summary>
@@ -141,7 +141,7 @@ namespace Backup.Util
 			if (!ret)
 				dictionary = null;
 
-			return true;
+			return ret;
 		}
 
 		public bool ReadByte(out byte value)
@@ -227,7 +227,7 @@ namespace Backup.Util
 			if (!ret)
 				list = null;
 
-			return true;
+			return ret;
 		}
 
 		/// <summary>
@@ -316,7 +316,7 @@ namespace Backup.Util
 			if (!ret)
 				list = null;
 
-			return true;
+			return ret;
 		}
 
 		public bool ReadBool(out bool value)
@@ -357,7 +357,7 @@ namespace Backup.Util
 		}
 
 		/// <summary>
-		/// If the length is bad, the result is true with a null stream, and the length prefix has
+		/// If the length is bad, the result is false with a null stream, and the length prefix has
 		/// already been consumed.
 		/// </summary>
 		public bool ReadByteStream(out ByteStream stream)
@@ -368,7 +368,8 @@ namespace Backup.Util
 			if (!ReadInt32(out length))
 				return false;
 
-			Read(out stream, length);
+			if (!Read(out stream, length))
+				return false;
 
 			return true;
 		}
@@ -394,7 +395,7 @@ namespace Backup.Util
 			if (!ret)
 				list = null;
 
-			return true;
+			return ret;
 		}
 
 		bool Read(out List<byte> bytes, int readBytes)

@@ -21,10 +21,11 @@ namespace Backup.Util
 
         public static byte[] SHA256Hash(byte[] input)
         {
-            // A new SHA256 instance is created on each call and is never disposed.
-            var hash = SHA256.Create().ComputeHash(input);
-
-            return hash;
+            // A new SHA256 instance is created on each call and disposed after it.
+            using (var sha256 = SHA256.Create())
+            {
+                return sha256.ComputeHash(input);
+            }
         }
     }
 }

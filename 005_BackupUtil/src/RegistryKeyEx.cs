@@ -62,6 +62,7 @@ namespace Backup.Util
             // Free registry handle
             if (_keyHandle != UIntPtr.Zero)
             {
+                NativeMethods.RegCloseKey(_keyHandle);
                 _keyHandle = UIntPtr.Zero;
             }
         }
@@ -355,18 +356,18 @@ namespace Backup.Util
                 case RegistryValueKind.MultiString:
                     var stringList = new List<String>();
                     StringBuilder multiStringValue = new StringBuilder();
-                    // Data is read as UTF-16 little-endian, two bytes per character, testing the
-                    // low byte. A zero followed by another zero two bytes on ends the list. A
-                    // single zero ends one string. Example: bytes for "ab\0c\0\0" give {"ab",
+                    // Data is read as UTF-16 little-endian, two bytes per character. A zero
+                    // character followed by another ends the list. A single zero character ends
+                    // one string. Example: bytes for "ab\0c\0\0" give {"ab",
                     // "c"}.
                     for (int i = 0; i < data.Count() - 2; i += 2) // -2 because data[i + 2] must not exceed data
                     {
-                        if ((data[i] == 0) && (data[i + 2] == 0))
+                        if ((BitConverter.ToChar(data, i) == 0) && (BitConverter.ToChar(data, i + 2) == 0))
                         {
                             stringList.Add(multiStringValue.ToString());
                             break;
                         }
-                        else if (data[i] == 0)
+                        else if (BitConverter.ToChar(data, i) == 0)
                         {
                             stringList.Add(multiStringValue.ToString());
                             multiStringValue.Length = 0;
@@ -397,7 +398,7 @@ namespace Backup.Util
                     // comes first.
                     for (int i = 0; i < data.Count(); i += 2)
                     {
-                        if (data[i] == 0)
+                        if (BitConverter.ToChar(data, i) == 0)
                         {
                             break;
                         }
@@ -571,8 +572,12 @@ namespace Backup.Util
             // If memeory has been allocated to point to data
             if (lpData != IntPtr.Zero)
             {
-                NativeMethods.RegSetValueEx(_keyHandle, name, 0, kind, lpData, (uint)dataLength);
+                uint result = NativeMethods.RegSetValueEx(_keyHandle, name, 0, kind, lpData, (uint)dataLength);
                 Marshal.FreeHGlobal(lpData);
+                if (result != 0)
+                {
+                    throw new System.ComponentModel.Win32Exception((int)result);
+                }
             }
         }
         #endregion Methods
