@@ -149,7 +149,7 @@ namespace Backup.Interop
         public override bool Equals(object obj)
         {
             BackupPolicyRulePriority rightOp = obj as BackupPolicyRulePriority;
-            if (obj.GetType() == this.GetType())
+            if (obj != null && obj.GetType() == this.GetType())
             {
                 return (this == rightOp);
             }

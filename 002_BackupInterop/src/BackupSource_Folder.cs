@@ -61,7 +61,8 @@ namespace Backup.Interop
                     ByteStream sos;
                     // All slots are read one after another from a single nested stream, in slot
                     // order.
-                    parentStore.ReadByteStream(out sos);
+                    if (!parentStore.ReadByteStream(out sos))
+                        throw new InvalidOperationException("Unable to load server settings from ByteStream.");
                     _serverSettingsOverride = new BackupClientSettings_Override[EFS_CLIENT_STORE_NUM_SERVER_SLOTS];
                     for (int i = 0; i < EFS_CLIENT_STORE_NUM_SERVER_SLOTS; i++)
                     {

@@ -84,8 +84,8 @@ namespace Backup.Interop
                 using (SQLiteConnection conn = new SQLiteConnection(connString))
                 {
                     conn.Open();
-                    SQLiteCommand cmd = new SQLiteCommand("select * from Entries1", conn);
-                    SQLiteDataReader reader = cmd.ExecuteReader();
+                    using (SQLiteCommand cmd = new SQLiteCommand("select * from Entries1", conn))
+                    using (SQLiteDataReader reader = cmd.ExecuteReader())
                     while (reader.Read())
                     {
                         FileCacheEntry entry = new FileCacheEntry(

@@ -38,8 +38,7 @@ namespace Backup.Interop
         }
 
         /// <summary>
-        /// Returns null when the settings key or FoldersEx is missing. A missing Objects value
-        /// makes the cast yield null, and Count then throws ArgumentNullException.
+        /// Returns null when the settings key, FoldersEx or its Objects value is missing.
         /// </summary>
         public static ByteStream FoldersExObjects
         {
@@ -59,6 +58,10 @@ namespace Backup.Interop
                             return null;
                         }
                         byte[] rawBytes = (byte[])subKey.GetValue("Objects");
+                        if (rawBytes == null)
+                        {
+                            return null;
+                        }
                         _logger.Debug(String.Format("Read {0} bytes for objects.", rawBytes.Count()));
                         bs = new ByteStream(rawBytes);
                         _logger.Debug(String.Format("ByteStream constructed for objects with {0} bytes.", bs.Count));
@@ -69,8 +72,7 @@ namespace Backup.Interop
         }
 
         /// <summary>
-        /// Returns null when the settings key or FoldersEx is missing. A missing Policies value
-        /// makes the cast yield null, and Count then throws ArgumentNullException.
+        /// Returns null when the settings key, FoldersEx or its Policies value is missing.
         /// </summary>
         public static ByteStream FoldersExPolicies
         {
@@ -90,6 +92,10 @@ namespace Backup.Interop
                             return null;
                         }
                         byte[] rawBytes = (byte[])subKey.GetValue("Policies");
+                        if (rawBytes == null)
+                        {
+                            return null;
+                        }
                         _logger.Debug(String.Format("Read {0} bytes for policies.", rawBytes.Count()));
                         bs = new ByteStream(rawBytes);
                         _logger.Debug(String.Format("ByteStream constructed for policies with {0} bytes.", bs.Count));
@@ -185,7 +191,11 @@ namespace Backup.Interop
         internal static IRegistryKey OpenClientSettingsKey()
         {
             // The running executable's path is compared against each product's InstalledPath.
-            string executingPath = Process.GetCurrentProcess().MainModule.FileName;
+            string executingPath;
+            using (Process process = Process.GetCurrentProcess())
+            {
+                executingPath = process.MainModule.FileName;
+            }
             return _clientSettingsKey = OpenClientSettingsKey(BaseKeyFactory, executingPath);
         }
 
@@ -313,10 +323,8 @@ namespace Backup.Interop
                                                     if (valueNames.ToList().Contains("InstalledPath"))
                                                     {
                                                         _logger.Debug(String.Format(@"GetValue for InstalledPath"));
-                                                        // A non-string InstalledPath makes this cast throw
-                                                        // InvalidCastException, which is not caught on the
-                                                        // way out.
-                                                        installedPath = ((string)productKey.GetValue("InstalledPath")).TrimEnd(pathTrimChars);
+                                                        // A non-string InstalledPath counts as none.
+                                                        installedPath = (productKey.GetValue("InstalledPath") as string ?? "").TrimEnd(pathTrimChars);
                                                         _logger.Debug(String.Format(@"InstalledPath available {0}", installedPath));
                                                     }
 
@@ -334,9 +342,10 @@ namespace Backup.Interop
                                         }
 
                                         // A case-insensitive prefix test of the executable path
-                                        // against the install folder.
+                                        // against the install folder, ending at a separator.
                                         bool foundMatch = ((!string.IsNullOrEmpty(installedPath)) &&
-                                            applicationPath.ToLower().StartsWith(installedPath.ToLower()));
+                                            applicationPath.ToLower().StartsWith(installedPath.ToLower()) &&
+                                            (applicationPath.Length == installedPath.Length || pathTrimChars.Contains(applicationPath[installedPath.Length])));
 
                                         if (foundMatch)
                                         {
