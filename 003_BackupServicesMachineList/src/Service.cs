@@ -71,7 +71,7 @@ namespace Backup.Services.MachineList
 				string[] paths = Directory.GetDirectories(pathRoot);
 				foreach (String path in paths)
 				{
-					string dbFilePath = Path.Combine(pathRoot, Path.Combine(path, dbFileName));
+					string dbFilePath = Path.Combine(path, dbFileName);
 					if (File.Exists(dbFilePath))
 						subDirs.Add(dbFilePath);
 				}
