@@ -114,23 +114,23 @@ namespace bradero
             // Components are wired by property injection in OnActivated handlers, not through
             // constructors.
             builder.Register(c => new WmiInformationAdapter() as IInformationAdapter);
-            builder.Register(c => new RListFormatter() as RListFormatter);
+            builder.Register(c => new RListFormatter());
 
-            builder.Register(c => new ReportWriter() as ReportWriter)
+            builder.Register(c => new ReportWriter())
                 .OnActivated(e => e.Instance.Formatter = e.Context.Resolve<RListFormatter>());
 
-            builder.Register(c => new ReportsApi() as ReportsApi)
+            builder.Register(c => new ReportsApi())
                 .OnActivated(e => e.Instance.Context = e.Context.ResolveNamed<DataContext>("ReportsDb"))
                 .OnActivated(e => e.Instance.OsInformationAdapter = e.Context.Resolve<IInformationAdapter>());
 
-            builder.Register(c => new CmsLogsApi() as CmsLogsApi)
+            builder.Register(c => new CmsLogsApi())
                 .OnActivated(e => e.Instance.Context = e.Context.ResolveNamed<DataContext>("CmsLogsDb"));
 
-            builder.Register(c => new Application() as Application)
+            builder.Register(c => new Application())
                 .OnActivated(e => e.Instance.ReportingAgent = e.Context.Resolve<ReportingAgent>())
                 .OnActivated(e => e.Instance.ReportWriter = e.Context.Resolve<ReportWriter>());
 
-            builder.Register(c => new ReportingAgent() as ReportingAgent)
+            builder.Register(c => new ReportingAgent())
                 .OnActivated(e => e.Instance.ReportsApi = e.Context.Resolve<ReportsApi>())
                 .OnActivated(e => e.Instance.CmsLogs = e.Context.Resolve<CmsLogsApi>());
 
@@ -154,7 +154,7 @@ namespace bradero
                 // Only the message and stack trace are logged here, while Main logs the full
                 // exception text.
                 Trace.TraceError("Unable to execute application run state. Unexpected exception" + ex.Message);
-                Trace.TraceError(ex.StackTrace.ToString());
+                Trace.TraceError(ex.StackTrace);
             }
 
             return returnCode;

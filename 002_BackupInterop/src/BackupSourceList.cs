@@ -38,17 +38,17 @@ namespace Backup.Interop
                         {
                             string typeName;
                             itemStore.ReadString(out typeName);
-                            BackupSource brule;
+                            BackupSource source;
                             switch (typeName)
                             {
-                                case BackupSource_Files.CLASS_TYPE: brule = new BackupSource_Files(); break;
-                                case BackupSource_Folder.CLASS_TYPE: brule = new BackupSource_Folder(); break;
-                                case BackupSource_SystemState.CLASS_TYPE: brule = new BackupSource_SystemState();  break;
-                                case BackupSource_ReplicatedFolder.CLASS_TYPE: brule = new BackupSource_ReplicatedFolder(); break;
+                                case BackupSource_Files.CLASS_TYPE: source = new BackupSource_Files(); break;
+                                case BackupSource_Folder.CLASS_TYPE: source = new BackupSource_Folder(); break;
+                                case BackupSource_SystemState.CLASS_TYPE: source = new BackupSource_SystemState();  break;
+                                case BackupSource_ReplicatedFolder.CLASS_TYPE: source = new BackupSource_ReplicatedFolder(); break;
                                 default: throw new InvalidOperationException("Unknown backup source object type.");
                             }
-                            brule.LoadFromByteStream(itemStore);
-                            this.Add(brule);
+                            source.LoadFromByteStream(itemStore);
+                            this.Add(source);
                         }
                         catch (InvalidOperationException ex)
                         {

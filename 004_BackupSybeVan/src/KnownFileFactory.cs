@@ -82,8 +82,8 @@ namespace Backup.SybeVan
             extension = System.IO.Path.GetExtension(pathName);
 
             string workNameA = prefix;
-            Regex guidRegexA = new Regex(@"-b\d{3,}");
-            Match matchA = guidRegexA.Match(workNameA);
+            Regex backupRegex = new Regex(@"-b\d{3,}");
+            Match matchA = backupRegex.Match(workNameA);
             if (matchA.Success)
             {
                 prefix = workNameA.Substring(0, matchA.Index);

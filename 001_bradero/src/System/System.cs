@@ -66,13 +66,9 @@ namespace bradero.System
             // empty.
             foreach (ManagementObject queryObj in searcher.Get())
             {
-                var name = (string)queryObj["Caption"];
-                var machineName = (string)queryObj["CSName"];
-                var version = (string)queryObj["Version"];
-
-                result.Name = name;
-                result.MachineName = machineName;
-                result.Version = version;
+                result.Name = (string)queryObj["Caption"];
+                result.MachineName = (string)queryObj["CSName"];
+                result.Version = (string)queryObj["Version"];
             }
 
             return result;
