@@ -24,7 +24,7 @@ namespace Tests
         string Run(params string[] args)
         {
             var exe = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,
-                "../../../../006_BackupMachineList/bin/Debug/net48/MachineList.exe"));
+                "../../../../Backup.MachineList/bin/Debug/net48/MachineList.exe"));
             var output = Path.Combine(root, "machines.rlist");
             File.Delete(output);
             var start = new ProcessStartInfo("mono", "\"" + exe + "\" -o=\"" + output + "\" " + string.Join(" ", args))
